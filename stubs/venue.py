@@ -118,7 +118,8 @@ class Handler(BaseHTTPRequestHandler):
         except Refused as e:
             status, answer = e.status, str(e)
         shown = " ".join(f"{k}={v}" for k, v in f.items() if k != "password")
-        print(f"{self.path} {shown} -> {status} {answer.strip()}", flush=True)
+        sys.stdout.write(f"{self.path} {shown} -> {status} {answer.strip()}\n")
+        sys.stdout.flush()
         payload = answer.encode()
         self.send_response(status)
         self.send_header("Content-Type", "text/plain; charset=utf-8")

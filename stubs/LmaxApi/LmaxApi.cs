@@ -171,7 +171,6 @@ namespace Com.Lmax.Api
 
         public void Start()
         {
-            stopped = false;
             while (!stopped)
             {
                 string events;
