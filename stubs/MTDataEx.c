@@ -79,13 +79,17 @@ static void copy(char *to, const char *from)
     to[SYM - 1] = 0;
 }
 
+/* Whether r is a terminal's wish for symbol on account (only SystemID's when it is 0 or more). */
+static int wants(const struct relation *r, int system, int account, const char *symbol)
+{
+    return r->seq && (system < 0 || r->system == system) && r->account == account && strncmp(r->symbol, symbol, SYM - 1) == 0;
+}
+
 static struct relation *relation(int system, int account, const char *symbol)
 {
-    for (int i = 0; i < MAX; i++) {
-        struct relation *r = &S->rel[i];
-        if (r->seq && (system < 0 || r->system == system) && r->account == account && strncmp(r->symbol, symbol, SYM - 1) == 0)
-            return r;
-    }
+    for (int i = 0; i < MAX; i++)
+        if (wants(&S->rel[i], system, account, symbol))
+            return &S->rel[i];
     return NULL;
 }
 
@@ -147,7 +151,7 @@ int GetSymbolSubscribersCount(int Account, const char *Symbol)
     if (!lock())
         return 0;
     for (int i = 0; i < MAX; i++)
-        if (S->rel[i].seq && S->rel[i].account == Account && strncmp(S->rel[i].symbol, Symbol, SYM - 1) == 0)
+        if (wants(&S->rel[i], -1, Account, Symbol))
             count++;
     return unlock(count);
 }
@@ -245,12 +249,10 @@ static int put(int SystemID, int Account, const char *Symbol, int vDay, int vMon
     if (!lock())
         return -3;
     for (int i = 0; i < MAX; i++) {
-        struct relation *r = &S->rel[i];
-        if (!r->seq || r->account != Account || strncmp(r->symbol, Symbol, SYM - 1) != 0 || (SystemID >= 0 && r->system != SystemID))
+        if (!wants(&S->rel[i], SystemID, Account, Symbol))
             continue;
-        int system = r->system;
         struct record *d = take(S->rec, sizeof *d);
-        d->system = system;
+        d->system = S->rel[i].system;
         d->r = (Record){ "", vDay, vMonth, vYear, vHour, vMin, vSec, vAsk, vBid, vMessage };
         copy(d->r.Symbol, Symbol);
         count++;

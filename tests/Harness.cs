@@ -137,7 +137,7 @@ namespace LmaxExporter.Tests
             Do(() => { ((Button)Control(button)).PerformClick(); return true; });
         }
 
-        public void Start(string awaited = "Login success")
+        public void Start(string awaited)
         {
             Click("Start_button");
             WaitLog(awaited);
