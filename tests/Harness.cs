@@ -148,9 +148,12 @@ namespace LmaxExporter.Tests
             Until(() => Log.Contains(text), text);
         }
 
+        /// <summary>Brings the heartbeat's 60 s counter to its end, and waits for the tick that restarts it.</summary>
         public void RequestHeartbeatNow()
         {
-            Do(() => { typeof(Form1).GetField("HearbeatTimer", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Form, 60 * 1000L); return true; });
+            FieldInfo counter = typeof(Form1).GetField("HearbeatTimer", BindingFlags.NonPublic | BindingFlags.Instance);
+            Do(() => { counter.SetValue(Form, 60 * 1000L); return true; });
+            Until(() => Do(() => (long)counter.GetValue(Form)) < 60 * 1000L, "the heartbeat tick");
         }
 
         public bool Exports(string symbol)

@@ -26,6 +26,12 @@ namespace LmaxExporter.Tests
                 Assert.Equal(new[] { "Connection", "Log" }, app.Do(() => ((TabControl)app.Control("tabControl")).TabPages.Cast<TabPage>().Select(page => page.Text).ToArray()));
                 Assert.NotNull(app.Do(() => app.Form.Icon));
             }
+            // The bridge binding loads the library that its path names.
+            string copy = Path.Combine(Directory.CreateDirectory("bridge").FullName, "MTDataEx.dll");
+            File.Copy(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "MTDataEx.dll"), copy, true);
+            var binding = new MTDataEx(copy);
+            Assert.Contains(copy, File.ReadAllText("/proc/self/maps"));
+            System.GC.KeepAlive(binding);
         }
 
         [Fact]
@@ -40,8 +46,11 @@ namespace LmaxExporter.Tests
             }
             string saved = File.ReadAllText("Settings.xml");
             Assert.Contains("<User>other</User>", saved);
+            Assert.DoesNotContain("secret", saved);
             Assert.Contains("<RealURL>http://127.0.0.1:1/live</RealURL>", saved);
             Assert.Contains("<AccountType>1</AccountType>", saved);
+            using (var app = new App())
+                Assert.Equal("secret", app.Do(() => app.Control("Password_textBox").Text));
         }
 
         [Fact]

@@ -48,7 +48,7 @@ namespace LmaxExporter.Tests
         }
 
         [Fact]
-        public void AnUnknownNameEndsThePassOfTheSymbolList()
+        public void AnUnknownNameInTheSymbolListIsSkipped()
         {
             using (var terminal = new Terminal())
             using (var app = new App(venue.Url, venue.Url))
@@ -56,9 +56,8 @@ namespace LmaxExporter.Tests
                 terminal.Open("EURUSD");
                 terminal.Open("NOSUCH");
                 terminal.Open("GBPUSD");
-                app.Start("Cannot find instrument: NOSUCH");
-                Assert.True(app.Exports("EURUSD"));
-                Assert.False(app.Exports("GBPUSD"));
+                app.Start("Subscribed to instrument: 4002");
+                Assert.True(app.Log.Contains("Cannot find instrument: NOSUCH") && app.Exports("EURUSD") && app.Exports("GBPUSD"));
             }
         }
 
@@ -84,7 +83,11 @@ namespace LmaxExporter.Tests
             using (var app = new App("http://127.0.0.1:1", venue.Url, "live", "live", 1))
                 app.Start("Login success. Account Id is 2002");
             using (var refused = new App(venue.Url, venue.Url, "demo", "wrong"))
+            {
                 refused.Start("Failed to log in due to: Invalid username, password or product");
+                // The timer runs on with no session, and its heartbeat tick passes.
+                refused.RequestHeartbeatNow();
+            }
         }
     }
 }

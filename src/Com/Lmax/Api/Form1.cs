@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Threading;
@@ -11,8 +12,8 @@ namespace Com.Lmax.Api {
 
     public partial class Form1 : Form {
         /// <summary>
-        /// Null until OnLoginSuccess stores it; FindInstrument and SubscribeToInstrument check for
-        /// null before using it.
+        /// Null until OnLoginSuccess stores it; FindInstrument, SubscribeToInstrument and
+        /// RequestHeartbeat check for null before using it.
         /// </summary>
         public ISession _session;
         public Thread UpdateThread;
@@ -20,7 +21,8 @@ namespace Com.Lmax.Api {
 
         /// <summary>
         /// Saved to and loaded from Settings.xml through XmlSerializer. AccountType is the index
-        /// into Connection_comboBox: 0 is DEMO, 1 is LIVE.
+        /// into Connection_comboBox: 0 is DEMO, 1 is LIVE. Password is saved protected for the
+        /// current user (base64 of ProtectedData); a plain one from an older file is still read.
         /// </summary>
         public class iniSettings
         {
@@ -67,6 +69,9 @@ namespace Com.Lmax.Api {
 
         private void RequestHeartbeat()
         {
+            // The timer runs on after a refused login, when there is no session to ask.
+            if (_session == null)
+                return;
             // The counter restarts at 0 on each Start, so tokens are unique only within one
             // session.
             string token = "token-" + _nextHeartbeatId++;
@@ -105,34 +110,38 @@ namespace Com.Lmax.Api {
 
         private void MarketDataUpdate(Com.Lmax.Api.OrderBook.OrderBookEvent orderBookEvent)
         {
-            long instrumentId = orderBookEvent.InstrumentId;
-            // Ignores updates for instruments that are no longer in the table, for example after
-            // RemoveSymbol.
-            if (!Program.Symbols.ContainsKey(instrumentId))
-                return;
-
-            double NewBid = (double)GetBestPrice(orderBookEvent.BidPrices);
-            double NewAsk = (double)GetBestPrice(orderBookEvent.AskPrices);
-
-            SymbolData Symbol = Program.Symbols[instrumentId];
-
-            // SymbolData starts at -1/-1, so the first real quote always differs and is sent.
-            // After that, unchanged quotes are not sent again.
-            if (Symbol.Bid != NewBid || Symbol.Ask != NewAsk)
+            // Runs on the event stream's thread; the UI and login threads change the same tables.
+            lock (Program.Symbols)
             {
-                Symbol.Bid = NewBid;
-                Symbol.Ask = NewAsk;
+                long instrumentId = orderBookEvent.InstrumentId;
+                // Ignores updates for instruments that are no longer in the table, for example after
+                // RemoveSymbol.
+                if (!Program.Symbols.ContainsKey(instrumentId))
+                    return;
 
-                DateTime Today = DateTime.Now;
-                int ret = Program.mtDataEx.SetData(73, Program.SymbolNames[instrumentId], Today.Day, Today.Month, Today.Year,
-                           Today.Hour, Today.Minute, Today.Second, Symbol.Ask, Symbol.Bid, 0);
-                // A return of -3 or lower drops the symbol, but only when this is its last
-                // subscriber.
-                if (ret <= -3)
+                double NewBid = (double)GetBestPrice(orderBookEvent.BidPrices);
+                double NewAsk = (double)GetBestPrice(orderBookEvent.AskPrices);
+
+                SymbolData Symbol = Program.Symbols[instrumentId];
+
+                // SymbolData starts at -1/-1, so the first real quote always differs and is sent.
+                // After that, unchanged quotes are not sent again.
+                if (Symbol.Bid != NewBid || Symbol.Ask != NewAsk)
                 {
-                    if (Program.mtDataEx.GetSymbolSubscribersCount(73, Program.SymbolNames[instrumentId]) <= 1)
+                    Symbol.Bid = NewBid;
+                    Symbol.Ask = NewAsk;
+
+                    DateTime Today = DateTime.Now;
+                    int ret = Program.mtDataEx.SetData(73, Program.SymbolNames[instrumentId], Today.Day, Today.Month, Today.Year,
+                               Today.Hour, Today.Minute, Today.Second, Symbol.Ask, Symbol.Bid, 0);
+                    // A return of -3 or lower drops the symbol, but only when this is its last
+                    // subscriber.
+                    if (ret <= -3)
                     {
-                        RemoveSymbol(Program.SymbolNames[instrumentId]);
+                        if (Program.mtDataEx.GetSymbolSubscribersCount(73, Program.SymbolNames[instrumentId]) <= 1)
+                        {
+                            RemoveSymbol(Program.SymbolNames[instrumentId]);
+                        }
                     }
                 }
             }
@@ -295,11 +304,14 @@ namespace Com.Lmax.Api {
         /// </summary>
         private void Stop_button_Click(object sender, EventArgs e) {
             timer.Enabled = false;
-            // Must run before the tables are cleared, because WriteMessage walks Program.Symbols
-            // to notify each symbol.
-            WriteMessage(1);
-            Program.Symbols.Clear();
-            Program.SymbolNames.Clear();
+            lock (Program.Symbols)
+            {
+                // Must run before the tables are cleared, because WriteMessage walks Program.Symbols
+                // to notify each symbol.
+                WriteMessage(1);
+                Program.Symbols.Clear();
+                Program.SymbolNames.Clear();
+            }
             
             try {
                 _session.Stop();
@@ -325,30 +337,33 @@ namespace Com.Lmax.Api {
         /// <param name="Symbol">The symbol to add.</param>
         public void AddSymbol(string Symbol)
         {
-            //check if symbol already exists
-            if (Program.SymbolNames.ContainsValue(Symbol))
-                return;
-            
-            // At most 20 symbols are streamed. The limit is checked before any instrument search.
-            if (Program.Symbols.Count >= 20)
-                return;
-
-            if (Symbol == "")
-                return;
-
-            long InstrumentID = FindInstrument(Symbol, _session);
-            if (InstrumentID == 0)
+            lock (Program.Symbols)
             {
-                AddToLog("Cannot find instrument: "+Symbol);
-                return;
+                //check if symbol already exists
+                if (Program.SymbolNames.ContainsValue(Symbol))
+                    return;
+                
+                // At most 20 symbols are streamed. The limit is checked before any instrument search.
+                if (Program.Symbols.Count >= 20)
+                    return;
+
+                if (Symbol == "")
+                    return;
+
+                long InstrumentID = FindInstrument(Symbol, _session);
+                if (InstrumentID == 0)
+                {
+                    AddToLog("Cannot find instrument: "+Symbol);
+                    return;
+                }
+
+                // Symbols and SymbolNames share the instrument id as key and must be added and removed
+                // together.
+                Program.Symbols.Add(InstrumentID, new SymbolData(-1, -1));
+                Program.SymbolNames.Add(InstrumentID, Symbol);
+
+                SubscribeToInstrument(InstrumentID, _session);
             }
-
-            // Symbols and SymbolNames share the instrument id as key and must be added and removed
-            // together.
-            Program.Symbols.Add(InstrumentID, new SymbolData(-1, -1));
-            Program.SymbolNames.Add(InstrumentID, Symbol);
-
-            SubscribeToInstrument(InstrumentID, _session);
         }
 
         /// <summary>
@@ -357,14 +372,17 @@ namespace Com.Lmax.Api {
         /// <param name="Symbol">The symbol to remove.</param>
         public void RemoveSymbol(string Symbol) 
         {
-            if (Program.SymbolNames.ContainsValue(Symbol))
+            lock (Program.Symbols)
             {
-                // Reverse lookup from name to id. Names are unique because both add paths skip
-                // names that are already present.
-                long InstrumentID = Program.SymbolNames.FirstOrDefault(x => x.Value == Symbol).Key;
+                if (Program.SymbolNames.ContainsValue(Symbol))
+                {
+                    // Reverse lookup from name to id. Names are unique because both add paths skip
+                    // names that are already present.
+                    long InstrumentID = Program.SymbolNames.FirstOrDefault(x => x.Value == Symbol).Key;
 
-                Program.Symbols.Remove(InstrumentID);
-                Program.SymbolNames.Remove(InstrumentID);
+                    Program.Symbols.Remove(InstrumentID);
+                    Program.SymbolNames.Remove(InstrumentID);
+                }
             }
         }
 
@@ -383,56 +401,61 @@ namespace Com.Lmax.Api {
                 return;
 
             string[] symbs = symbols.Split(',');
-            for (int i = 0; i < symbs.GetLength(0); i++)
+            lock (Program.Symbols)
             {
-                String Symb = symbs[i];
-
-                //skip empty names
-                if (symbs[i] == "") continue;
-                //skip existing symbols
-                if (Program.SymbolNames.ContainsValue(symbs[i])) continue;
-
-                long InstrumentID = FindInstrument(Symb, _session);
-                if (InstrumentID == 0)
+                for (int i = 0; i < symbs.GetLength(0); i++)
                 {
-                    AddToLog("Cannot find instrument: "+Symb);
-                    // The first unknown name ends the whole pass, so later names in the list are
-                    // not added.
-                    return;
+                    String Symb = symbs[i];
+
+                    //skip empty names
+                    if (symbs[i] == "") continue;
+                    //skip existing symbols
+                    if (Program.SymbolNames.ContainsValue(symbs[i])) continue;
+
+                    long InstrumentID = FindInstrument(Symb, _session);
+                    if (InstrumentID == 0)
+                    {
+                        AddToLog("Cannot find instrument: "+Symb);
+                        // An unknown name is skipped, so later names in the list are still added.
+                        continue;
+                    }
+
+                    Program.Symbols.Add(InstrumentID, new SymbolData(-1, -1));
+                    Program.SymbolNames.Add(InstrumentID, Symb);
+
+                    SubscribeToInstrument(InstrumentID, _session);
+
+                    // Stops once the 20-symbol limit is reached.
+                    if (Program.Symbols.Count >= 20)
+                        return;
                 }
-
-                Program.Symbols.Add(InstrumentID, new SymbolData(-1, -1));
-                Program.SymbolNames.Add(InstrumentID, Symb);
-
-                SubscribeToInstrument(InstrumentID, _session);
-
-                // Stops once the 20-symbol limit is reached.
-                if (Program.Symbols.Count >= 20)
-                    return;
             }
             
         }
 
         public void WriteMessage(int Msg)
         {
-            List<long> SymbolsToRemove = new List<long>();
+            lock (Program.Symbols)
+            {
+                List<long> SymbolsToRemove = new List<long>();
 
-            // Failed ids are collected first, because a Dictionary cannot be changed while it is
-            // being enumerated.
-            foreach (KeyValuePair<long, SymbolData> Symbol in Program.Symbols)
-            {
-                DateTime Today = DateTime.Now;
-                int ret = Program.mtDataEx.SetData(73, Program.SymbolNames[Symbol.Key], Today.Day, Today.Month, Today.Year,
-                           Today.Hour, Today.Minute, Today.Second, 0, 0, Msg);
-                if (ret <= -3)
+                // Failed ids are collected first, because a Dictionary cannot be changed while it is
+                // being enumerated.
+                foreach (KeyValuePair<long, SymbolData> Symbol in Program.Symbols)
                 {
-                    SymbolsToRemove.Add(Symbol.Key);
+                    DateTime Today = DateTime.Now;
+                    int ret = Program.mtDataEx.SetData(73, Program.SymbolNames[Symbol.Key], Today.Day, Today.Month, Today.Year,
+                               Today.Hour, Today.Minute, Today.Second, 0, 0, Msg);
+                    if (ret <= -3)
+                    {
+                        SymbolsToRemove.Add(Symbol.Key);
+                    }
                 }
-            }
-            foreach (long Symbol in SymbolsToRemove)
-            {
-                Program.Symbols.Remove(Symbol);
-                Program.SymbolNames.Remove(Symbol);
+                foreach (long Symbol in SymbolsToRemove)
+                {
+                    Program.Symbols.Remove(Symbol);
+                    Program.SymbolNames.Remove(Symbol);
+                }
             }
         }
 
@@ -498,7 +521,14 @@ namespace Com.Lmax.Api {
 
                     iniSettings set = (iniSettings)serializer.Deserialize(stream);
                     User_textBox.Text = set.User;
-                    Password_textBox.Text = set.Password;
+                    try
+                    {
+                        Password_textBox.Text = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(set.Password), null, DataProtectionScope.CurrentUser));
+                    }
+                    catch (Exception)
+                    {
+                        Password_textBox.Text = set.Password;
+                    }
                     Demo_URL = set.DemoURL;
                     Real_URL = set.RealURL;
                     // An out-of-range value falls back to DEMO so that indexing Items cannot
@@ -562,7 +592,7 @@ namespace Com.Lmax.Api {
 
             iniSettings set = new iniSettings();
             set.User = User_textBox.Text;
-            set.Password = Password_textBox.Text;
+            set.Password = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(Password_textBox.Text), null, DataProtectionScope.CurrentUser));
             set.DemoURL = Demo_URL;
             set.RealURL = Real_URL;
             // SelectedIndex is -1 when nothing is selected. On load that value falls back to DEMO.

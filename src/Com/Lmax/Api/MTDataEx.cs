@@ -150,11 +150,11 @@ namespace Com.Lmax.Api
 		
 		/// <summary>
 		/// Binds every export once, so later calls go straight through the fields. The library is
-		/// located by the Windows DLL search order.
+		/// loaded from path; a bare file name is located by the Windows DLL search order.
 		/// </summary>
 		public MTDataEx(string path)
 		{
-		    hModule = NativeMethods.LoadLibrary("MTDataEx.dll");
+		    hModule = NativeMethods.LoadLibrary(path);
 			
 			// Each export name must match the exported symbol exactly, and its delegate signature
 			// must match the native parameter list, because the marshaller cannot check either

@@ -14,6 +14,7 @@ namespace Com.Lmax.Api
 
         /// <summary>
         /// Instrument id to the last quote sent, and instrument id to the bridge's symbol name.
+        /// The UI, login and event stream threads use both only while holding lock (Symbols).
         /// </summary>
         public static Dictionary<long, SymbolData> Symbols = new Dictionary<long, SymbolData>();
         public static Dictionary<long, string> SymbolNames = new Dictionary<long, string>();
