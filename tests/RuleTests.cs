@@ -57,7 +57,8 @@ namespace LmaxExporter.Tests
                 terminal.Open("NOSUCH");
                 terminal.Open("GBPUSD");
                 app.Start("Subscribed to instrument: 4002");
-                Assert.True(app.Log.Contains("Cannot find instrument: NOSUCH") && app.Exports("EURUSD") && app.Exports("GBPUSD"));
+                Assert.Contains("Cannot find instrument: NOSUCH", app.Log);
+                Assert.True(app.Exports("EURUSD") && app.Exports("GBPUSD"));
             }
         }
 
