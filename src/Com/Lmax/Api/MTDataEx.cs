@@ -34,61 +34,61 @@ namespace Com.Lmax.Api
 		/// the stack unbalanced after each call. Without a CharSet, string parameters are
 		/// marshalled as ANSI text.
 		/// </summary>
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DDeleteRelation(int SystemID, int Account, string Symbol);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DGetCommand(int Account);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate double DGetCommandPrice(int Account);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DGetCommandPriceInt(int Account);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate double DGetCommandSlippage(int Account);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DGetCommandSlippageInt(int Account);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate double DGetCommandStopLoss(int Account);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DGetCommandStopLossInt(int Account);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DGetCommandSymbol(int Account, StringBuilder Symbol);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DGetCommandSystemID(int Account);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate double DGetCommandTakeProfit(int Account);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DGetCommandTakeProfitInt(int Account);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DGetCommandType(int Account);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate double DGetCommandVolume(int Account);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DGetCommandVolumeInt(int Account);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DGetData(int SystemID, IntPtr Record);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DGetPosition(int SystemID, IntPtr Record);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DGetReply(int SystemID, int TransID, int Account, IntPtr Record);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DGetSymbolList(int Account, StringBuilder SymbolList);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DGetSymbolSubscribersCount(int Account, string Symbol);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DNextCommand(int Account);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DSetCommand(int SystemID, int TransID, int Account, string Symbol, int Type, double Volume, double Price, double Slippage, double TakeProfit, double StopLoss);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DSetData(int Account, string Symbol, int vDay, int vMonth, int vYear, int vHour, int vMin, int vSec, double vAsk, double vBid, int vMessage);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DSetDataForSystem(int SystemID, int Account, string Symbol, int vDay, int vMonth, int vYear, int vHour, int vMin, int vSec, double vAsk, double vBid, int vMessage);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DSetHandle(int SystemID, IntPtr hWnd);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DSetPosition(int SystemID, int Account, string Symbol, double Volume);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DSetRelation(int SystemID, int Account, string Symbol);
-		[UnmanagedFunctionPointer(global::System.Runtime.InteropServices.CallingConvention.StdCall)]
+		[UnmanagedFunctionPointer(CallingConvention.StdCall)]
 		public delegate int DSetReply(int SystemID, int TransID, int Account, int TransReply, double ReplyParam);
 		
 		/// <summary>
