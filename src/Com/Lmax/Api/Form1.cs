@@ -86,7 +86,7 @@ namespace Com.Lmax.Api {
             AddToLog("Session Disconnected");
         }
 
-        private void StreamFailure(System.Exception e)
+        private void StreamFailure(Exception e)
         {
             AddToLog("Error occured on the stream " + e.Message);
             // Only a FileNotFoundException stops the session. Every other stream error is only
@@ -101,14 +101,14 @@ namespace Com.Lmax.Api {
         /// The first entry is taken as the best price. An empty side gives 0, so a one-sided book
         /// sends 0 for that side.
         /// </summary>
-        private static decimal GetBestPrice(List<Com.Lmax.Api.OrderBook.PricePoint> prices)
+        private static decimal GetBestPrice(List<PricePoint> prices)
         {
             if (prices.Count == 0)
                 return 0;
             return prices[0].Price;
         }
 
-        private void MarketDataUpdate(Com.Lmax.Api.OrderBook.OrderBookEvent orderBookEvent)
+        private void MarketDataUpdate(OrderBookEvent orderBookEvent)
         {
             // Runs on the event stream's thread; the UI and login threads change the same tables.
             lock (Program.Symbols)
@@ -196,7 +196,6 @@ namespace Com.Lmax.Api {
                 Program.Symbols.Remove(instrumentId);
                 Program.SymbolNames.Remove(instrumentId);
             });
-            return;
         }
         
         /// <summary>
@@ -212,9 +211,9 @@ namespace Com.Lmax.Api {
                 return 0;
             }
             
-            List<Com.Lmax.Api.OrderBook.Instrument> instruments = new List<Com.Lmax.Api.OrderBook.Instrument>();
+            List<Instrument> instruments = new List<Instrument>();
             session.SearchInstruments(new SearchRequest(Symb), 
-                                            (List<Com.Lmax.Api.OrderBook.Instrument> i, bool b) => { instruments = i; }, 
+                                            (i, b) => { instruments = i; }, 
                                             failureResponse => AddToLog("Failed to search for instrument: "+Symb));
             
             if (instruments.Count > 0)
